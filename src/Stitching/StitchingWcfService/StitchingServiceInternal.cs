@@ -1167,8 +1167,8 @@ public class StitchingServiceInternal
             widthPerPixel = option.PhysicalWidth / option.ImagePixelWidth; // in meters
         }
 
-        Maps.Common.Utils.ScalebarProperties scalebarProperties = ScalebarHelper.CalculateScalebarProperties(imageSize, widthPerPixel, true);
-        Rectangle scalebarRect = scalebarProperties.GetScalebarBRRectangleInImage(imageSize);
+        ScalebarProperties scalebarProperties = ScalebarCalculator.CalculateScalebarProperties(imageSize, widthPerPixel);
+        Rectangle scalebarRect = scalebarProperties.BackgroundRect;
 
         var subImage = ImageUtilities.CopySubImage(image, scalebarRect);
         using (Bitmap bitmap = subImage.ToBitmap())

@@ -34,7 +34,7 @@ public interface IStitchingService
     [OperationContract]
     bool Ping();
 
-    /// <summary>Asks the service to quit once its operations are done.</summary>
-    [OperationContract]
+    /// <summary>Asks the service to quit once its operations are done (one way: the host closes as it ends).</summary>
+    [OperationContract(IsOneWay = true)]
     void Quit();
 }

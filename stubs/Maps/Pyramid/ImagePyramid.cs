@@ -1,6 +1,5 @@
 // Stand-in for the maker's Maps.Common.Pyramid library: a tiled image pyramid on disk.
 using System;
-using System.Drawing;
 using Rendario.Types;
 
 namespace Maps.Common.Pyramid;
@@ -16,11 +15,4 @@ public class ImagePyramid
 
     /// <summary>Writes the definition file under path.</summary>
     public void WriteDefinitionFiles(string path) => throw new NotImplementedException();
-}
-
-/// <summary>WPF helpers.</summary>
-public static class Utilities
-{
-    /// <summary>The bitmap as a WPF BitmapSource (Windows only: WPF doesn't run under Mono).</summary>
-    public static System.Windows.Media.Imaging.BitmapSource GetBitmapSource(Bitmap bitmap) => throw new NotImplementedException();
 }

@@ -57,15 +57,7 @@ public static class Program
 
         end.WaitOne();
         logger.LogInformation("Stitching service ending");
-        try
-        {
-            host.Close(TimeSpan.FromSeconds(5));
-        }
-        catch (Exception e)
-        {
-            logger.LogWarning(e, "Closing the host");
-            host.Abort();
-        }
+        host.Abort();
 
         activityWatch.Dispose();
         return 0;

@@ -38,6 +38,7 @@ public static class ImageUtilities
         var image = new RawImage(bitmap.Width, bitmap.Height, bits);
         var data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadOnly, format);
         var row = new byte[data.Stride];
+        var palette = format == PixelFormat.Format8bppIndexed ? bitmap.Palette.Entries : null;
         for (int y = 0; y < bitmap.Height; y++)
         {
             Marshal.Copy(data.Scan0 + (y * data.Stride), row, 0, row.Length);
@@ -45,7 +46,7 @@ public static class ImageUtilities
             {
                 image[x, y] = format switch
                 {
-                    PixelFormat.Format8bppIndexed => bitmap.Palette.Entries.Length > row[x] ? bitmap.Palette.Entries[row[x]].R : row[x],
+                    PixelFormat.Format8bppIndexed => palette.Length > row[x] ? palette[row[x]].R : row[x],
                     PixelFormat.Format16bppGrayScale => (ushort)(row[2 * x] | (row[(2 * x) + 1] << 8)),
                     _ => (ushort)((row[4 * x] + row[(4 * x) + 1] + row[(4 * x) + 2]) / 3),
                 };

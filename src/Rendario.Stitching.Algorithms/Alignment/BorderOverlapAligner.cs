@@ -34,7 +34,7 @@ public class BorderOverlapAligner : ITileSetAligner
     /// <summary>Creates the aligner; the logger may be null.</summary>
     public BorderOverlapAligner(ILogger logger, ITileImageFactory tileImageProvider)
     {
-        throw new NotImplementedException();
+        this.TileImageProvider = tileImageProvider;
     }
 
     /// <inheritdoc/>

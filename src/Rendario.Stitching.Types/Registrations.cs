@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Drawing;
-using System.Linq;
 using System.Runtime.Serialization;
 using Rendario.Stitching.Algorithms.Alignment;
 
@@ -71,10 +70,6 @@ public class TileRegistrationCollection : List<TileRegistration>
                             (r.Row, r.Column, r.NeighborRow, r.NeighborColumn) == (registration.NeighborRow, registration.NeighborColumn, registration.Row, registration.Column));
         this.Add(registration);
     }
-
-    /// <summary>The registrations that involve the tile.</summary>
-    public IEnumerable<TileRegistration> Of(Tile tile) =>
-        this.Where(r => (r.Row == tile.Row && r.Column == tile.Column) || (r.NeighborRow == tile.Row && r.NeighborColumn == tile.Column));
 }
 
 /// <summary>

@@ -1,5 +1,6 @@
-using System;
+using System.Collections.Generic;
 using Rendario.Imaging;
+using Rendario.Imaging.IO;
 using Rendario.Stitching.Types;
 
 namespace Rendario.Stitching.Algorithms;
@@ -21,18 +22,56 @@ public interface ITileImageFactory
 /// </summary>
 public class TileImageFactory : ITileImageFactory
 {
+    private readonly int cacheBytes;
+    private readonly Dictionary<string, RawImage> cache = new Dictionary<string, RawImage>();
+    private readonly Queue<string> loadOrder = new Queue<string>();
+    private long cachedBytes;
+
     /// <summary>Keeps up to cacheBytes of images.</summary>
     public TileImageFactory(int cacheBytes)
     {
-        throw new NotImplementedException();
+        this.cacheBytes = cacheBytes;
     }
 
     /// <inheritdoc/>
     public bool UseCache { get; set; } = true;
 
     /// <inheritdoc/>
-    public RawImage GetTileImage(Tile tile) => throw new NotImplementedException();
+    public RawImage GetTileImage(Tile tile)
+    {
+        lock (this.cache)
+        {
+            if (this.cache.TryGetValue(tile.ImageFileFullPath, out var image))
+            {
+                return image;
+            }
+
+            image = ImageFileReader.Load(tile.ImageFileFullPath);
+            if (this.UseCache)
+            {
+                this.cache[tile.ImageFileFullPath] = image;
+                this.loadOrder.Enqueue(tile.ImageFileFullPath);
+                this.cachedBytes += image.Pixels.Length * 2L;
+                while (this.cachedBytes > this.cacheBytes)
+                {
+                    var oldest = this.loadOrder.Dequeue();
+                    this.cachedBytes -= this.cache[oldest].Pixels.Length * 2L;
+                    this.cache.Remove(oldest);
+                }
+            }
+
+            return image;
+        }
+    }
 
     /// <summary>Drops the kept images.</summary>
-    public void Clear() => throw new NotImplementedException();
+    public void Clear()
+    {
+        lock (this.cache)
+        {
+            this.cache.Clear();
+            this.loadOrder.Clear();
+            this.cachedBytes = 0;
+        }
+    }
 }

@@ -45,7 +45,14 @@ public static class ImageFileWriter
     /// <summary>Writes the image as the current page of the TIFF, in strips of rows.</summary>
     public static void WriteTiffPage(Tiff tiff, RawImage image)
     {
-        int width = image.Descriptor.Width, height = image.Descriptor.Height, bits = image.Descriptor.BitsPerPixel;
+        StartTiffPage(tiff, image.Descriptor.Width, image.Descriptor.Height, image.Descriptor.BitsPerPixel);
+        WriteTiffRows(tiff, image, 0);
+        tiff.WriteDirectory();
+    }
+
+    /// <summary>Sets the tags of a greyscale page of that size and depth, in strips of rows.</summary>
+    public static void StartTiffPage(Tiff tiff, int width, int height, int bits)
+    {
         tiff.SetField(TiffTag.IMAGEWIDTH, width);
         tiff.SetField(TiffTag.IMAGELENGTH, height);
         tiff.SetField(TiffTag.BITSPERSAMPLE, bits);
@@ -53,8 +60,14 @@ public static class ImageFileWriter
         tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISBLACK);
         tiff.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
         tiff.SetField(TiffTag.ROWSPERSTRIP, Math.Max(1, 65536 / Math.Max(1, width * bits / 8)));
+    }
+
+    /// <summary>Writes the rows of the image as the page's rows from top on.</summary>
+    public static void WriteTiffRows(Tiff tiff, RawImage image, int top)
+    {
+        int width = image.Descriptor.Width, bits = image.Descriptor.BitsPerPixel;
         var row = new byte[width * bits / 8];
-        for (int y = 0; y < height; y++)
+        for (int y = 0; y < image.Descriptor.Height; y++)
         {
             if (bits == 8)
             {
@@ -68,10 +81,8 @@ public static class ImageFileWriter
                 Buffer.BlockCopy(image.Pixels, y * width * 2, row, 0, row.Length);
             }
 
-            tiff.WriteScanline(row, y);
+            tiff.WriteScanline(row, top + y);
         }
-
-        tiff.WriteDirectory();
     }
 }
 
@@ -100,10 +111,12 @@ public static class ImageFileReader
     }
 
     /// <summary>Reads the current page of a greyscale TIFF.</summary>
-    public static RawImage ReadTiffPage(Tiff tiff)
+    public static RawImage ReadTiffPage(Tiff tiff) => ReadTiffRows(tiff, 0, tiff.GetField(TiffTag.IMAGELENGTH)[0].ToInt());
+
+    /// <summary>Reads rows of the current page of a greyscale TIFF.</summary>
+    public static RawImage ReadTiffRows(Tiff tiff, int top, int height)
     {
         int width = tiff.GetField(TiffTag.IMAGEWIDTH)[0].ToInt();
-        int height = tiff.GetField(TiffTag.IMAGELENGTH)[0].ToInt();
         int bits = tiff.GetField(TiffTag.BITSPERSAMPLE)?[0].ToInt() ?? 8;
         if ((tiff.GetField(TiffTag.SAMPLESPERPIXEL)?[0].ToInt() ?? 1) != 1 || bits is not (8 or 16))
         {
@@ -114,7 +127,7 @@ public static class ImageFileReader
         var row = new byte[tiff.ScanlineSize()];
         for (int y = 0; y < height; y++)
         {
-            tiff.ReadScanline(row, y);
+            tiff.ReadScanline(row, top + y);
             if (bits == 8)
             {
                 for (int x = 0; x < width; x++)

@@ -15,8 +15,11 @@ public static class UnitsOfLength
     /// <summary>The symbol of the unit that <see cref="FactorUnitsOfLength"/> picks.</summary>
     public static string ReadableUnitsOfLength(double lengthInMeters) => Pick(lengthInMeters).Unit;
 
-    /// <summary>The power of ten that brings the value into [1, 10).</summary>
-    public static double FactorTen(double value) => Math.Pow(10, -Math.Floor(Math.Log10(value)));
+    /// <summary>
+    /// The factor from metres to the largest unit in which the value is at least 0.1: a length of some hundred
+    /// pixels of that size, rounded in that unit, comes to a round number of it (µm for microscope pixels).
+    /// </summary>
+    public static double FactorTen(double value) => Pick(value * 10).Factor;
 
     private static (double Factor, string Unit) Pick(double lengthInMeters)
     {

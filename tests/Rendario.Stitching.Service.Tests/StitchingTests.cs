@@ -141,8 +141,11 @@ public class StitchingTests
     [Fact]
     public void HistogramCountsEveryPixelAndReadsBackEqual()
     {
-        var montage = this.Stitch().Montage;
-        var pixels = ((RawImage)montage.GetUnderlyingObject()).Pixels;
+        // the streamed canvas, after SaveLargeImage has closed and renamed its file and its resolution is set, as in StitchImages
+        var pixels = Raw(this.Stitch()).Pixels;
+        var montage = this.Stitch(null, new LargeStreamImageFactory(new FileStream(this.In("s.tif"), FileMode.CreateNew))).Montage;
+        var pixelSize = new Quantity(0.5e-6, Unit.Meter);
+        Call("UpdateTiffDPI", Save(montage, this.In("s.tif")), new Point<Quantity>(pixelSize, pixelSize));
         var histogram = new Histogram(ushort.MaxValue + 1) { MaxPixelIntensity = 255 };
         bool finished = false;
         using var calculator = new LargeImageHistogramCalculator();
@@ -156,6 +159,29 @@ public class StitchingTests
         var back = Histogram.ReadFromFile(this.In("histogram.xml"));
         Assert.Equal(histogram.Bins, back.Bins);
         Assert.Equal((histogram.PixelMin, histogram.PixelMax), (back.PixelMin, back.PixelMax));
+    }
+
+    [Fact]
+    public void EachChannelIsStitchedFromItsOwnImagesThroughApplyCover()
+    {
+        // channel 2: the inverted source, with an image for every tile but (0, 0)
+        var inverted = new RawImage(this.source.Descriptor.Width, this.source.Descriptor.Height, 8);
+        Enumerable.Range(0, inverted.Pixels.Length).ToList().ForEach(i => inverted.Pixels[i] = (ushort)(255 - this.source.Pixels[i]));
+        var cover = new TileSetImageCover();
+        cover.AddRange(TestImages.CutTiles(inverted, this.positions, TileSize, 0.15, TestImages.NewFolder()).Tiles.Skip(1));
+        this.tileSet.Tiles.ForEach(t => t.PositioningDetails.Position = Point.Empty);
+        var channel = this.tileSet.ApplyCover(cover);
+        Assert.Equal(0, this.tileSet.ApplyCover(new TileSetImageCover()).Count);
+
+        // positions calculated afterwards on the tile set (as for channel 0) hold for the channel
+        var positions = new Algorithms.Positioning.Factories.MultiPassPositionCalculatorFactory().Create(this.tileSet, []);
+        this.tileSet.Tiles.ForEach(t => t.PositioningDetails.UnalignedPosition = this.positions[t.Row, t.Column]);
+        positions.CalculateAllPositions();
+
+        var image = Raw(this.Stitch(null, tiles: channel));
+        var bounds = channel.Tiles.Select(t => new Rectangle(t.PositioningDetails.Position, TileSize)).Aggregate(Rectangle.Union);
+        Assert.Equal((8, bounds.Size), (channel.Count, image.Size));
+        Assert.Equal(ImageUtilities.CopySubImage(inverted, new Rectangle(this.positions[2, 2], TileSize)).Pixels, ImageUtilities.CopySubImage(image, new Rectangle(this.positions[2, 2] - (Size)bounds.Location, TileSize)).Pixels);
     }
 
     private string In(string name) => Path.Combine(this.folder, name);

@@ -1,4 +1,5 @@
 // Stand-in for the maker's Maps.Common.LargeImage library: a canvas written as a TIFF into a stream.
+using System;
 using System.IO;
 using BitMiracle.LibTiff.Classic;
 using Rendario.Imaging;
@@ -13,7 +14,10 @@ namespace Maps.Common.LargeImage;
 public class LargeStreamImage : LargeImageBase
 {
     private readonly Tiff tiff;
-    private Tiff readerTiff;
+    private readonly int bitsPerPixel;
+
+    // the rows, also kept in a temporary file: they read back after the stream is closed and its file renamed
+    private readonly FileStream copy = new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose);
 
     /// <summary>A black canvas of that size and depth over the stream.</summary>
     public LargeStreamImage(Stream stream, int width, int height, int bitsPerPixel)
@@ -21,6 +25,7 @@ public class LargeStreamImage : LargeImageBase
         this.Stream = stream;
         this.Width = width;
         this.Height = height;
+        this.bitsPerPixel = bitsPerPixel;
         this.tiff = Tiff.ClientOpen("stream", "w", stream, new TiffStream());
         ImageFileWriter.StartTiffPage(this.tiff, width, height, bitsPerPixel);
     }
@@ -40,19 +45,22 @@ public class LargeStreamImage : LargeImageBase
     /// <inheritdoc/>
     public override RawImage GetImageData(int x, int y, int width, int height)
     {
-        if (this.readerTiff == null)
-        {
-            this.Stream.Position = 0;
-            this.readerTiff = Tiff.ClientOpen("stream", "r", this.Stream, new TiffStream());
-        }
-
-        return ImageUtilities.CopySubImage(ImageFileReader.ReadTiffRows(this.readerTiff, y, height), new System.Drawing.Rectangle(x, 0, width, height));
+        var rows = new RawImage(this.Width, height, this.bitsPerPixel);
+        var bytes = new byte[rows.Pixels.Length * 2];
+        this.copy.Position = 2L * y * this.Width;
+        this.copy.Read(bytes, 0, bytes.Length);
+        Buffer.BlockCopy(bytes, 0, rows.Pixels, 0, bytes.Length);
+        return ImageUtilities.CopySubImage(rows, new System.Drawing.Rectangle(x, 0, width, height));
     }
 
     /// <summary>Writes the next band of whole rows (x is 0, y where the last band ended).</summary>
     public override void SetImageData(int x, int y, RawImage data)
     {
         ImageFileWriter.WriteTiffRows(this.tiff, data, y);
+        var bytes = new byte[data.Pixels.Length * 2];
+        Buffer.BlockCopy(data.Pixels, 0, bytes, 0, bytes.Length);
+        this.copy.Position = 2L * y * this.Width;
+        this.copy.Write(bytes, 0, bytes.Length);
         if (y + data.Descriptor.Height == this.Height)
         {
             this.tiff.WriteDirectory();
@@ -63,7 +71,7 @@ public class LargeStreamImage : LargeImageBase
     public override void Dispose()
     {
         this.tiff.Dispose();
-        this.readerTiff?.Dispose();
+        this.copy.Dispose();
     }
 }
 

@@ -111,11 +111,9 @@ public static class ImageFileReader
     }
 
     /// <summary>Reads the current page of a greyscale TIFF.</summary>
-    public static RawImage ReadTiffPage(Tiff tiff) => ReadTiffRows(tiff, 0, tiff.GetField(TiffTag.IMAGELENGTH)[0].ToInt());
-
-    /// <summary>Reads rows of the current page of a greyscale TIFF.</summary>
-    public static RawImage ReadTiffRows(Tiff tiff, int top, int height)
+    public static RawImage ReadTiffPage(Tiff tiff)
     {
+        int height = tiff.GetField(TiffTag.IMAGELENGTH)[0].ToInt();
         int width = tiff.GetField(TiffTag.IMAGEWIDTH)[0].ToInt();
         int bits = tiff.GetField(TiffTag.BITSPERSAMPLE)?[0].ToInt() ?? 8;
         if ((tiff.GetField(TiffTag.SAMPLESPERPIXEL)?[0].ToInt() ?? 1) != 1 || bits is not (8 or 16))
@@ -127,7 +125,7 @@ public static class ImageFileReader
         var row = new byte[tiff.ScanlineSize()];
         for (int y = 0; y < height; y++)
         {
-            tiff.ReadScanline(row, top + y);
+            tiff.ReadScanline(row, y);
             if (bits == 8)
             {
                 for (int x = 0; x < width; x++)

@@ -57,6 +57,7 @@ public static class Program
 
         end.WaitOne();
         logger.LogInformation("Stitching service ending");
+        // Abort, not Close: Mono's net.tcp listener throws on a thread of its own when a host with open sessions closes
         host.Abort();
 
         activityWatch.Dispose();

@@ -67,10 +67,7 @@ namespace Rendario.Common.Quantities
     public enum SIPrefix
     {
         /// <summary>10^-6.</summary>
-        Micro = -6,
-
-        /// <summary>10^0.</summary>
-        None = 0
+        Micro = -6
     }
 
     /// <summary>A value with its unit.</summary>

@@ -140,6 +140,12 @@ public class StitchManager
     {
         var results = new TileSetWorkerResults();
         this.LastException = null;
+        if (this.State == StitchManagerState.Aborted)
+        {
+            // the abort ended the last operation and is spent; one made before a new manager's first operation holds
+            this.aborted = false;
+        }
+
         this.SetState(StitchManagerState.Busy, status + "...");
         try
         {

@@ -120,6 +120,16 @@ public class RegistrationTests
         Assert.Equal(StitchManagerState.Aborted, manager.State);
         Assert.Equal(Result.Failed, results.ExecutionResult);
         Assert.Single(manager.TileRegistrations);
+
+        // a later operation of the same manager runs whole
+        results = manager.AlignSingleTile(tileSet.Tiles.TileAt(1, 1), [AdjacentPosition.Top]);
+        Assert.Equal((Result.Success, 2), (results.ExecutionResult, manager.TileRegistrations.Count));
+
+        // an abort before a manager's first operation (as while StitchImages recalculates positions) stops it
+        var early = new StitchManager { Registration = manager.Registration, TileSet = tileSet };
+        early.Abort();
+        early.AlignSingleTile(tileSet.Tiles.TileAt(1, 1), All);
+        Assert.Equal((StitchManagerState.Aborted, 0), (early.State, early.TileRegistrations.Count));
     }
 
     // 3 x 3 tiles of 200 px with 20 % overlap, each up to 4 px off its grid place.

@@ -61,6 +61,10 @@ public class StitchingTests
         var aborted = this.Stitch(null, prepare: m => m.ProgressChanged += (s, e) => m.Abort());
         Assert.Equal(StitchManagerState.Aborted, aborted.State);
         Assert.True(Raw(aborted).Pixels.Skip(image.Pixels.Length - image.Size.Width).All(v => v == 0));
+
+        // tile size unset: the images' size, as the aligner takes it
+        this.tileSet.TileWidth = this.tileSet.TileHeight = 0;
+        Assert.Equal(image.Pixels, Raw(this.Stitch()).Pixels);
     }
 
     [Fact]
@@ -135,6 +139,7 @@ public class StitchingTests
         var properties = ScalebarCalculator.CalculateScalebarProperties(image.Size, 1e-6);
         var (area, bar) = (properties.BackgroundRect, properties.BarLine);
         Assert.Equal(("70 µm", new Point(image.Size)), (properties.Label, area.Location + area.Size));
+        Assert.Equal(70, bar[1].X - bar[0].X + properties.StrokeWidth);
         Assert.True(Enumerable.Range(bar[0].X, bar[1].X - bar[0].X).All(x => image[x, bar[0].Y] == 255));
     }
 
@@ -159,6 +164,10 @@ public class StitchingTests
         var back = Histogram.ReadFromFile(this.In("histogram.xml"));
         Assert.Equal(histogram.Bins, back.Bins);
         Assert.Equal((histogram.PixelMin, histogram.PixelMax), (back.PixelMin, back.PixelMax));
+
+        // 256 bins over 0..65535 (257 intensities each), counts at 25700 and 51400: the max stays a bin above the min
+        var wide = new Histogram(Enumerable.Range(0, 256).Select(i => i is 100 or 200 ? 10L : 0).ToArray(), 0, 65535, 0, 0);
+        Assert.Equal((25700, 51400, 25957), (wide.GetPixelMin(10), wide.GetPixelMax(10, 10), wide.GetPixelMax(60, 10)));
     }
 
     [Fact]

@@ -10,7 +10,8 @@ namespace Rendario.Stitching.Algorithms.Blending;
 
 /// <summary>
 /// Puts the tiles of a tile set at their positions into one canvas, written in bands of whole rows from top to bottom;
-/// each tile is loaded once and kept only while the bands need it. Subclasses decide how the tiles covering a pixel combine.
+/// each tile is loaded once (the first once more when the tile size is unset) and kept only while the bands need it.
+/// Subclasses decide how the tiles covering a pixel combine.
 /// </summary>
 public abstract class TileSetBlender
 {
@@ -94,8 +95,11 @@ public abstract class TileSetBlender
     /// <summary>The tiles from top to bottom, placed in the canvas of that size.</summary>
     private IEnumerable<Placed> Place(TileSet tileSet, out Size size)
     {
+        // an unset tile width or height is the image's, as in the aligner
+        var image = tileSet.TileWidth > 0 && tileSet.TileHeight > 0 ? null : this.TileImageProvider.GetTileImage(tileSet.Tiles.First(t => t != null));
+        var tileSize = new Size(tileSet.TileWidth > 0 ? tileSet.TileWidth : image.Descriptor.Width, tileSet.TileHeight > 0 ? tileSet.TileHeight : image.Descriptor.Height);
         var placed = tileSet.Tiles.Where(t => t != null)
-            .Select((t, i) => new Placed { Tile = t, Order = i, Rect = new Rectangle(t.PositioningDetails.Position, new Size(tileSet.TileWidth, tileSet.TileHeight)) })
+            .Select((t, i) => new Placed { Tile = t, Order = i, Rect = new Rectangle(t.PositioningDetails.Position, tileSize) })
             .ToList();
         var covered = this.EnableCropping ? Covered(placed) : placed.Select(p => p.Rect).Aggregate(Rectangle.Union);
         size = this.CustomSize ?? covered.Size;

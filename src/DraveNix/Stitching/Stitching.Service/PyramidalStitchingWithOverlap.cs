@@ -26,10 +26,10 @@ public static class ScalebarCalculator
         const int largeImage = 800;
         int maxBarWidth = imageSize.Width/5;
 
-        int barWidth = FindBetterScaleBarSize(pixelWidth, minBarWidth, maxBarWidth);
+        int barWidth = FindBetterScaleBarSize(pixelWidth, minBarWidth, maxBarWidth) + 2 * margin;
 
         //Descobrir o melhor tamanho de régua:
-        var bestScalebarLength = (double)barWidth * pixelWidth;
+        var bestScalebarLength = (double)(barWidth - 2 * margin) * pixelWidth;
 
         var lengFactor = Maps.Common.Utils.UnitsOfLength.FactorUnitsOfLength(bestScalebarLength);
         var lengString = $"{Math.Round(bestScalebarLength * lengFactor)} {Maps.Common.Utils.UnitsOfLength.ReadableUnitsOfLength(bestScalebarLength)}";

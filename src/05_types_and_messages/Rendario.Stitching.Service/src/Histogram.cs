@@ -250,7 +250,8 @@ namespace Rendario.Stitching.Service
                 numTailSamples -= bins[i];
                 if (numTailSamples <= 0)
                 {
-                    i = Math.Max(i, Math.Min(numBins - 1, (GetPixelMin(blackTailPercent) - MinPixelIntensity) * (numBins > 1 ? numBins - 1 : 1) / Math.Max(MaxPixelIntensity - MinPixelIntensity, 1) + 1));
+                    var minBin = (GetPixelMin(blackTailPercent) - MinPixelIntensity) * (numBins > 1 ? numBins - 1 : 1) / Math.Max(MaxPixelIntensity - MinPixelIntensity, 1);
+                    i = Math.Max(i, Math.Min(numBins - 1, minBin + 1));
                     var value = (ushort)(MinPixelIntensity + i * (MaxPixelIntensity - MinPixelIntensity) / (numBins > 1 ? numBins - 1 : 1));
                     return value;
                 }

@@ -618,15 +618,9 @@ public class StitchingServiceInternal
         stitchManager.TileRegistrations = registrations;
 
         // Which one to use blender ?
-        Size? customSize = null;
-        if (options.CustomSize != null)
-        {
-            customSize = options.CustomSize.Value;
-        }
-
         if (options.EnableBlending)
         {
-            var blender = this.enhancedGradualBlenderFactory.Create(customSize);
+            var blender = this.enhancedGradualBlenderFactory.Create(options.CustomSize);
             blender.TileImageProvider = tileImageProvider;
             blender.CanvasProvider = CreateFactoryForFileType(targetFilename, targetFormat, channels[currChannel].ChannelParameters);
             blender.TileRegistrations = registrations;
@@ -641,7 +635,7 @@ public class StitchingServiceInternal
         }
         else
         {
-            var blender = this.simpleBlenderFactory.Create(customSize);
+            var blender = this.simpleBlenderFactory.Create(options.CustomSize);
             blender.TileImageProvider = tileImageProvider;
             blender.CanvasProvider = CreateFactoryForFileType(targetFilename, targetFormat, channels[currChannel].ChannelParameters);
             blender.TileRegistrations = registrations;
@@ -713,7 +707,7 @@ public class StitchingServiceInternal
 
                     for (int i = 0; i < channels.Count; ++i)
                     {
-                        ChannelParameters channelParams = channels[i].ChannelParameters as ChannelParameters;
+                        ChannelParameters channelParams = channels[i].ChannelParameters;
 
                         Channel channel = parameters.Channels[i];
                         Maps.Common.Various.ChannelParameters p = channel as Maps.Common.Various.ChannelParameters;
@@ -1052,7 +1046,7 @@ public class StitchingServiceInternal
                         parameters = new MultiChannelPreprocessParameters(options.RealNumChannels);
                         for (int i = 0; i < options.RealNumChannels; ++i)
                         {
-                            ChannelParameters channelParams = channels[i].ChannelParameters as ChannelParameters;
+                            ChannelParameters channelParams = channels[i].ChannelParameters;
 
                             Channel channel = parameters.Channels[i];
                             Maps.Common.Various.ChannelParameters p = channel as Maps.Common.Various.ChannelParameters;

@@ -1127,7 +1127,7 @@ public class StitchingServiceInternal
             {
                 workerResults.ExecutionResult = TileSetWorkerResults.OperationResult.Failed;
 
-                this.logger.LogInformation("RegisterInternal:callback.StitchingCompleted, {tileSet}, {workerResults}",
+                this.logger.LogInformation("StitchImages:callback.StitchingCompleted, {tileSet}, {workerResults}",
                     tileSet, workerResults);
                 this.callback.StitchingCompleted(new ImageStitchingResults
                 {

@@ -1185,7 +1185,7 @@ public class StitchingServiceInternal
     private static unsafe void PasteScaleBar(Bitmap destBitmap, Bitmap sourceBitmap)
     {
         // assume dest is 8 / 16 bit and sourceBitmap is 32 RGB
-        const byte minItensityForScalingBarInDarkImage = 60;
+        const byte minIntensityForScalingBarInDarkImage = 60;
         int bitsPerPixel = destBitmap.PixelFormat == PixelFormat.Format8bppIndexed ?
                                                                 8 : 16;
         int bytesPerPixel = (bitsPerPixel == 8) ? 1 : 2;
@@ -1209,31 +1209,31 @@ public class StitchingServiceInternal
             for (int x = 0; x < destBitmap.Width; ++x, destLine += bytesPerPixel, ++srcLine)
             {
                 byte intensity = Color.FromArgb(*srcLine).R;
-                bool itensityIsZero = intensity > 0;
+                bool intensityIsNonZero = intensity > 0;
 
                 if (bitsPerPixel == 8)
                 {
-                    if (itensityIsZero)
+                    if (intensityIsNonZero)
                     {
                         *destLine = intensity;
                     }
                     else
                     {
-                        int newPixel = (*destLine + minItensityForScalingBarInDarkImage) / 2;
+                        int newPixel = (*destLine + minIntensityForScalingBarInDarkImage) / 2;
                         *destLine = newPixel > byte.MaxValue ? byte.MaxValue : (byte)newPixel;
                     }
                 }
                 else
                 {
                     var destLine16Bit = (ushort*)destLine;
-                    if (itensityIsZero)
+                    if (intensityIsNonZero)
                     {
                         *destLine16Bit = (ushort)(intensity / (double)byte.MaxValue * ushort.MaxValue);
                     }
                     else
                     {
-                        ushort minItensityForScalingBarInDarkImage16Bit = (ushort)(minItensityForScalingBarInDarkImage / (double)255 * 65535);
-                        int newPixel = (*destLine16Bit + minItensityForScalingBarInDarkImage16Bit) / 2; // assume pixel is max intensity
+                        ushort minIntensityForScalingBarInDarkImage16Bit = (ushort)(minIntensityForScalingBarInDarkImage / (double)byte.MaxValue * ushort.MaxValue);
+                        int newPixel = (*destLine16Bit + minIntensityForScalingBarInDarkImage16Bit) / 2; // assume pixel is max intensity
                         *destLine16Bit = newPixel > ushort.MaxValue ? ushort.MaxValue : (ushort)newPixel;
                     }
                 }

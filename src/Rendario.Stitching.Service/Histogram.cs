@@ -44,8 +44,8 @@ namespace Rendario.Stitching.Service
             bins = new long[numBins];
             NumValues = 0;
             MinPixelIntensity = 0;
-            MaxPixelIntensity = 65535;
-            PixelMin = 65535;
+            MaxPixelIntensity = ushort.MaxValue;
+            PixelMin = ushort.MaxValue;
             PixelMax = 0;
             IsDirty = true;
         }
@@ -234,8 +234,7 @@ namespace Rendario.Stitching.Service
                 numTailSamples -= bins[i];
                 if (numTailSamples <= 0)
                 {
-                    var value = (ushort)(MinPixelIntensity + i * (MaxPixelIntensity - MinPixelIntensity) / (numBins > 1 ? numBins - 1 : 1));
-                    return value;
+                    return (ushort)(MinPixelIntensity + i * (MaxPixelIntensity - MinPixelIntensity) / (numBins > 1 ? numBins - 1 : 1));
                 }
             }
             return MaxPixelIntensity;
@@ -252,8 +251,7 @@ namespace Rendario.Stitching.Service
                 {
                     var minBin = (GetPixelMin(blackTailPercent) - MinPixelIntensity) * (numBins > 1 ? numBins - 1 : 1) / Math.Max(MaxPixelIntensity - MinPixelIntensity, 1);
                     i = Math.Max(i, Math.Min(numBins - 1, minBin + 1));
-                    var value = (ushort)(MinPixelIntensity + i * (MaxPixelIntensity - MinPixelIntensity) / (numBins > 1 ? numBins - 1 : 1));
-                    return value;
+                    return (ushort)(MinPixelIntensity + i * (MaxPixelIntensity - MinPixelIntensity) / (numBins > 1 ? numBins - 1 : 1));
                 }
             }
             return MinPixelIntensity;

@@ -29,7 +29,7 @@ public static class ScalebarCalculator
         int barWidth = FindBetterScaleBarSize(pixelWidth, minBarWidth, maxBarWidth) + 2 * margin;
 
         //Descobrir o melhor tamanho de régua:
-        var bestScalebarLength = (double)(barWidth - 2 * margin) * pixelWidth;
+        var bestScalebarLength = (barWidth - 2 * margin) * pixelWidth;
 
         var lengFactor = Maps.Common.Utils.UnitsOfLength.FactorUnitsOfLength(bestScalebarLength);
         var lengString = $"{Math.Round(bestScalebarLength * lengFactor)} {Maps.Common.Utils.UnitsOfLength.ReadableUnitsOfLength(bestScalebarLength)}";
@@ -41,7 +41,7 @@ public static class ScalebarCalculator
         if (imageSize.Height > largeImage)
         {
             fontSizePoints = (imageSize.Height * SystemFonts.DefaultFont.SizeInPoints) / largeImage;
-            barHeight = (int)(barHeight * imageSize.Height / largeImage);
+            barHeight = barHeight * imageSize.Height / largeImage;
             margin = (int)Math.Ceiling(margin * imageSize.Height / (double)largeImage);
             barMargin = (int)Math.Ceiling(barMargin * imageSize.Height / (double)largeImage);
             stroke = (int)Math.Ceiling(stroke * imageSize.Height / (double)largeImage);

@@ -57,18 +57,18 @@ public static class ScalebarCalculator
 
         var point = new Point(imageSize.Width - backgroundWidth, imageSize.Height - 2 * barMargin - barHeight);
 
-        var ptReguaUpperRight = new Point(point.X, point.Y);
-        ptReguaUpperRight.Offset((backgroundWidth - barWidth) / 2, barMargin + barHeight / 2);
+        var ptReguaLeft = new Point(point.X, point.Y);
+        ptReguaLeft.Offset((backgroundWidth - barWidth) / 2, barMargin + barHeight / 2);
 
-        var ptReguaUpper2 = new Point(ptReguaUpperRight.X + barWidth - stroke, ptReguaUpperRight.Y);
+        var ptReguaRight = new Point(ptReguaLeft.X + barWidth - stroke, ptReguaLeft.Y);
 
-        var ptReguaEndLeftUp = new Point(ptReguaUpperRight.X, point.Y + barMargin);
-        var ptReguaEndLeftDown = new Point(ptReguaUpperRight.X, point.Y + barMargin + barHeight - 1);
+        var ptReguaEndLeftUp = new Point(ptReguaLeft.X, point.Y + barMargin);
+        var ptReguaEndLeftDown = new Point(ptReguaLeft.X, point.Y + barMargin + barHeight - 1);
 
-        var ptReguaEndRightUp = new Point(ptReguaUpper2.X, point.Y + barMargin);
-        var ptReguaEndRightDown = new Point(ptReguaUpper2.X, point.Y + barMargin + barHeight - 1);
+        var ptReguaEndRightUp = new Point(ptReguaRight.X, point.Y + barMargin);
+        var ptReguaEndRightDown = new Point(ptReguaRight.X, point.Y + barMargin + barHeight - 1);
 
-        var labelPosition = new PointF((ptReguaUpperRight.X + ptReguaUpper2.X)/ 2, ptReguaUpperRight.Y - (2 * stroke));
+        var labelPosition = new PointF((ptReguaLeft.X + ptReguaRight.X)/ 2, ptReguaLeft.Y - (2 * stroke));
 
         var formatString = new StringFormat
         {
@@ -82,7 +82,7 @@ public static class ScalebarCalculator
         return new ScalebarProperties
         {
             BackgroundRect = backgroundRect,
-            BarLine = [ptReguaUpperRight, ptReguaUpper2],
+            BarLine = [ptReguaLeft, ptReguaRight],
             FontSize = fontSizePoints,
             StrokeWidth = stroke,
             Label = lengString,

@@ -26,15 +26,14 @@ public static class ScalebarCalculator
         const int largeImage = 800;
         int maxBarWidth = imageSize.Width/5;
 
-        int barWidth = FindBetterScaleBarSize(pixelWidth, minBarWidth, maxBarWidth) + 2 * margin;
+        int barWidth = FindBetterScaleBarSize(pixelWidth, minBarWidth, maxBarWidth);
 
         //Descobrir o melhor tamanho de régua:
-        var bestScalebarLength = (barWidth - 2 * margin) * pixelWidth;
+        var bestScalebarLength = barWidth * pixelWidth;
 
         var lengFactor = Maps.Common.Utils.UnitsOfLength.FactorUnitsOfLength(bestScalebarLength);
         var lengString = $"{Math.Round(bestScalebarLength * lengFactor)} {Maps.Common.Utils.UnitsOfLength.ReadableUnitsOfLength(bestScalebarLength)}";
 
-        barWidth -= 2 * margin;
         barWidth = barWidth < minBarWidth ? minBarWidth : barWidth;
 
         float fontSizePoints;
